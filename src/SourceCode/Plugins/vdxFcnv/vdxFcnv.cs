@@ -805,7 +805,7 @@ namespace vdxFcnv
                         if (addMaterial == true)
                         {
                             String imagename = (Path.GetFileNameWithoutExtension(filename) + "_image_").Replace(" ", "_");
-                            String path = Path.GetDirectoryName(filename) + "\\";
+                            String path = Path.GetDirectoryName(filename) + Path.DirectorySeparatorChar;
                             String imagenamemtl = imagename + cnt_images.ToString() + ".jpg";
                             mtlfile = path + imagenamemtl;
                             files.AddItem(mtlfile);
@@ -1347,7 +1347,7 @@ namespace vdxFcnv
                 if (isSameColor == true)
                 {
                     polyface.GradientColors.IsIndexed = true;
-                    for (int j = polyface.VertexList.Count - facee.VertexList.Count - 1; j < polyface.VertexList.Count; j++)
+                    for (int j = polyface.VertexList.Count - facee.VertexList.Count; j < polyface.VertexList.Count; j++)
                         polyface.GradientColors.SetAt(j, color);
                 }
 
