@@ -3145,7 +3145,7 @@ namespace vdxFcnv
                         }
                         if (filepath != "")
                         {
-                            filepath = Path.GetDirectoryName(filepath) + "\\";
+                            filepath = Path.GetDirectoryName(filepath) + Path.DirectorySeparatorChar;
                         }
 
 
