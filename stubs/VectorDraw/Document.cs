@@ -423,10 +423,6 @@ namespace VectorDraw.Professional.Constants
 
     public class MARGINS
     {
-        public int Left;
-        public int Right;
-        public int Top;
-        public int Bottom;
     }
 }
 

@@ -161,10 +161,6 @@ namespace VectorDraw.Professional.vdFigures
     /// </summary>
     public class vdPolyface : vdFigure
     {
-        public vdPolyface()
-        {
-        }
-
         public vdPolyface(vdDocument document)
         {
             SetUnRegisterDocument(document);
