@@ -173,6 +173,18 @@ namespace VectorDraw.Professional.vdFigures
         public vdArray<vdMappedImage> MappedImages { get; private set; } = new vdArray<vdMappedImage>();
         public vdGradientColors GradientColors { get; private set; } = new vdGradientColors();
 
+        /// <summary>The vertex at a corner (0 to 3) of the face record that starts at entry f of FaceList.</summary>
+        internal gPoint FaceVertex(int f, int corner)
+        {
+            return VertexList[Math.Abs(FaceList[f + corner]) - 1];
+        }
+
+        /// <summary>True when the face record that starts at entry f is a triangle: its fourth index repeats the first.</summary>
+        internal bool IsTriangle(int f)
+        {
+            return Math.Abs(FaceList[f + 3]) == Math.Abs(FaceList[f]);
+        }
+
         /// <summary>Appends the other's vertices and face records, their indices moved past the vertices already here.</summary>
         public void MergePolyface(vdPolyface other)
         {

@@ -260,9 +260,9 @@ namespace VectorDraw.Professional.Serialize
                         {
                             gPoint[] p = new gPoint[4];
                             for (int k = 0; k < 4; k++)
-                                p[k] = polyface.VertexList[Math.Abs(polyface.FaceList[f + k]) - 1];
+                                p[k] = polyface.FaceVertex(f, k);
                             WriteFacet(writer, p[0], p[1], p[2]);
-                            if (Math.Abs(polyface.FaceList[f + 3]) != Math.Abs(polyface.FaceList[f]))
+                            if (polyface.IsTriangle(f) == false)
                                 WriteFacet(writer, p[0], p[2], p[3]);
                         }
                     }

@@ -57,12 +57,12 @@ namespace VectorDraw.Render
                 for (int f = 0; f + 4 < polyface.FaceList.Count; f += 5)
                 {
                     int tex = f / 5 * 8;
-                    if (Math.Abs(polyface.FaceList[f + 3]) == Math.Abs(polyface.FaceList[f]))
+                    if (polyface.IsTriangle(f))
                     {
                         RenderFormats.PrimitiveRender3d.TRIANGLE triangle = new RenderFormats.PrimitiveRender3d.TRIANGLE();
-                        triangle.p1 = polyface.VertexList[Math.Abs(polyface.FaceList[f]) - 1];
-                        triangle.p2 = polyface.VertexList[Math.Abs(polyface.FaceList[f + 1]) - 1];
-                        triangle.p3 = polyface.VertexList[Math.Abs(polyface.FaceList[f + 2]) - 1];
+                        triangle.p1 = polyface.FaceVertex(f, 0);
+                        triangle.p2 = polyface.FaceVertex(f, 1);
+                        triangle.p3 = polyface.FaceVertex(f, 2);
                         if (withTexCoords)
                         {
                             triangle.tp1 = new gPoint(polyface.TexCoords[tex], polyface.TexCoords[tex + 1], 0);

@@ -70,8 +70,9 @@ namespace vdxFcnv.Tests
                 document.FileProperties.UserPassword = "user";
                 document.FileProperties.OwnerPassword = "owner";
                 document.FileProperties.PDFExportProperties = PDFPermissions.AllowPrint | PDFPermissions.AllowCopy;
+                byte[] original = Inputs.TwoPagePdf();
                 MemoryStream stream = new MemoryStream();
-                stream.Write(Inputs.TwoPagePdf(), 0, Inputs.TwoPagePdf().Length);
+                stream.Write(original, 0, original.Length);
 
                 Assert.Equal(0, ConversionUtilities.SetPdfPermissions(document, stream, 6));
 
