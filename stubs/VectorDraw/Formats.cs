@@ -72,7 +72,7 @@ namespace VectorDraw.Professional.Serialize
                             Point(writer, 10, new gPoint());
                             Pair(writer, 70, 128);
                             for (int k = 0; k < 4; k++)
-                                Pair(writer, 71 + k, polyface.FaceList[f + k]);
+                                Pair(writer, 71 + k, k == 3 && polyface.IsTriangle(f) ? 0 : polyface.FaceList[f + k]);
                         }
                         Pair(writer, 0, "SEQEND");
                     }

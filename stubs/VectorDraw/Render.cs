@@ -119,7 +119,7 @@ namespace RenderFormats.PrimitiveRender3d
 
         public PenStyle(vdColor pen)
         {
-            color = pen.SystemColor;
+            color = Color.FromArgb(pen.AlphaBlending, pen.SystemColor);
             alpha = pen.AlphaBlending;
             Transparency = alpha / 255.0;
             MaterialMatrix = pen.MaterialMatrix;

@@ -1,19 +1,31 @@
 /*
  * Stand-in for xFiles_Lnx, the native converter library behind vdxFcnv's Linux path. The drawing formats that no
- * package reads (DWG, DGN, DWF, DAE, STEP, SVG) are held as the DXF text that the host writes; PDF pages are read
- * through poppler-glib (cairo) and PDF permissions set through libqpdf.
+ * package reads or writes (DWG, DGN, DWF, STEP, SKP) are held as the DXF text that the host writes. Convert hands a
+ * PDF page to pstoedit (Ghostscript), DAE to libassimp and SVG to cairo; the other PDF exports go through
+ * poppler-glib (cairo) and PDF permissions through libqpdf.
  * Written from what vdxFcnv calls; not the maker's code. See README.md and shared STANDINS.md section 2.
  */
 #include <ctype.h>
+#include <fcntl.h>
 #include <limits.h>
 #include <math.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <strings.h>
+#include <spawn.h>
+#include <sys/wait.h>
+#include <assimp/cexport.h>
+#include <assimp/cimport.h>
+#include <assimp/postprocess.h>
+#include <assimp/scene.h>
 #include <cairo.h>
+#include <cairo-svg.h>
 #include <poppler.h>
 #include <qpdf/qpdf-c.h>
+
+extern char **environ;
 
 typedef void (*progress_fn)(int percent, const char *job);
 typedef char *(*findfile_fn)(const char *file);
@@ -111,6 +123,12 @@ static int is_dxf_text(const char *data)
     return strncmp(data, "SECTION", 7) == 0;
 }
 
+static int has_extension(const char *filename, const char *extension)
+{
+    size_t n = strlen(filename), e = strlen(extension);
+    return n > e && strcasecmp(filename + n - e, extension) == 0;
+}
+
 int GetThumbnailImage(const char *filename, unsigned char **bytes)
 {
     size_t size;
@@ -152,8 +170,11 @@ int GetThumbnailImage(const char *filename, unsigned char **bytes)
 
 /* ---- PDF ---- */
 
-/* Opens a PDF; when it asks for a password, asks findfile for "*PASSWORD?file" and tries once more with the answer. */
-static PopplerDocument *open_pdf(const char *filename, findfile_fn findfile)
+/*
+ * Opens a PDF; when it asks for a password, asks findfile for "*PASSWORD?file" and tries once more with the answer,
+ * which goes to used when that is not NULL.
+ */
+static PopplerDocument *open_pdf(const char *filename, findfile_fn findfile, char **used)
 {
     char path[PATH_MAX];
     if (realpath(filename, path) == NULL)
@@ -169,7 +190,10 @@ static PopplerDocument *open_pdf(const char *filename, findfile_fn findfile)
         free(request);
         if (password != NULL && password[0] != 0)
             document = poppler_document_new_from_file(uri, password, NULL);
-        free(password);
+        if (document != NULL && used != NULL)
+            *used = password;
+        else
+            free(password);
     }
     if (error != NULL)
         g_error_free(error);
@@ -180,7 +204,7 @@ static PopplerDocument *open_pdf(const char *filename, findfile_fn findfile)
 int PDF_GetPageCount(const char *filename, progress_fn progress, findfile_fn findfile)
 {
     (void)progress;
-    PopplerDocument *document = open_pdf(filename, findfile);
+    PopplerDocument *document = open_pdf(filename, findfile, NULL);
     if (document == NULL)
         return -1;
     int pages = poppler_document_get_n_pages(document);
@@ -190,7 +214,7 @@ int PDF_GetPageCount(const char *filename, progress_fn progress, findfile_fn fin
 
 static PopplerPage *open_page(const char *filename, int index, findfile_fn findfile)
 {
-    PopplerDocument *document = open_pdf(filename, findfile);
+    PopplerDocument *document = open_pdf(filename, findfile, NULL);
     if (document == NULL)
         return NULL;
     PopplerPage *page = poppler_document_get_page(document, index < 0 ? 0 : index);
@@ -245,39 +269,217 @@ int PDF_RenderPageToBitmap(const char *filename, int index, int width, int heigh
 
 /* ---- Convert ---- */
 
-static void put_line(FILE *f, double x1, double y1, double x2, double y2)
+/* The LINEs and polyface edges of DXF text, as segments x1 y1 x2 y2, with their extents. */
+struct segments
 {
-    fprintf(f, "0\nLINE\n8\n0\n10\n%.17g\n20\n%.17g\n30\n0\n11\n%.17g\n21\n%.17g\n31\n0\n", x1, y1, x2, y2);
+    struct buffer ends;
+    double lo[2], hi[2];
+};
+
+static void put_segment(struct segments *s, double x1, double y1, double x2, double y2)
+{
+    double ends[4] = { x1, y1, x2, y2 };
+    put(&s->ends, ends, sizeof ends);
+    for (int k = 0; k < 4; k++)
+    {
+        s->lo[k % 2] = fmin(s->lo[k % 2], ends[k]);
+        s->hi[k % 2] = fmax(s->hi[k % 2], ends[k]);
+    }
 }
 
-/* A .pdf becomes the DXF of its page's outline, in points; any other source must be DXF text and is copied. */
+/* Ends the entity read so far: a LINE is one segment, a polyface vertex is kept, a face record gives its edges. */
+static void end_entity(struct segments *s, struct buffer *vertices, const char *type, const double *xy, int flags, const int *corners)
+{
+    if (strcmp(type, "LINE") == 0)
+        put_segment(s, xy[0], xy[1], xy[2], xy[3]);
+    else if (strcmp(type, "POLYLINE") == 0)
+        vertices->size = 0;
+    else if (strcmp(type, "VERTEX") == 0 && (flags & 64) == 64)
+        put(vertices, xy, 2 * sizeof(double));
+    else if (strcmp(type, "VERTEX") == 0 && (flags & 128) == 128)
+    {
+        const double *points = (const double *)vertices->data;
+        int count = (int)(vertices->size / (2 * sizeof(double))), used[4], n = 0;
+        for (int k = 0; k < 4; k++)
+        {
+            int index = abs(corners[k]);
+            if (index > 0 && index <= count)
+                used[n++] = index - 1;
+        }
+        for (int k = 0; k < n && n > 1; k++)
+        {
+            const double *a = points + 2 * used[k], *b = points + 2 * used[(k + 1) % n];
+            put_segment(s, a[0], a[1], b[0], b[1]);
+        }
+    }
+}
+
+static void read_segments(char *text, struct segments *s)
+{
+    struct buffer vertices = { 0 };
+    char type[32] = "";
+    double xy[4] = { 0 };
+    int corners[4] = { 0 }, flags = 0, code;
+    char *cursor = text, *value;
+    s->lo[0] = s->lo[1] = HUGE_VAL;
+    s->hi[0] = s->hi[1] = -HUGE_VAL;
+    while (next_group(&cursor, &code, &value))
+    {
+        if (code == 0)
+        {
+            end_entity(s, &vertices, type, xy, flags, corners);
+            snprintf(type, sizeof type, "%s", value);
+            memset(xy, 0, sizeof xy);
+            memset(corners, 0, sizeof corners);
+            flags = 0;
+        }
+        else if (code == 10 || code == 20 || code == 11 || code == 21)
+            xy[(code % 10) * 2 + code / 10 - 1] = atof(value);
+        else if (code == 70)
+            flags = atoi(value);
+        else if (code >= 71 && code <= 74)
+            corners[code - 71] = atoi(value);
+    }
+    free(vertices.data);
+}
+
+/* Draws the segments of DXF text through cairo's SVG surface: the extents are the page, y upward. */
+static int dxf_to_svg(char *text, const char *dest)
+{
+    struct segments s = { 0 };
+    read_segments(text, &s);
+    int count = (int)(s.ends.size / (4 * sizeof(double)));
+    if (count == 0)
+        s.lo[0] = s.lo[1] = s.hi[0] = s.hi[1] = 0;
+    double width = fmax(s.hi[0] - s.lo[0], 1), height = fmax(s.hi[1] - s.lo[1], 1);
+    cairo_surface_t *surface = cairo_svg_surface_create(dest, width, height);
+    cairo_t *cr = cairo_create(surface);
+    cairo_translate(cr, -s.lo[0], s.lo[1] + height);
+    cairo_scale(cr, 1, -1);
+    cairo_set_line_width(cr, fmax(width, height) / 200);
+    const double *ends = (const double *)s.ends.data;
+    for (int i = 0; i < count; i++, ends += 4)
+    {
+        cairo_move_to(cr, ends[0], ends[1]);
+        cairo_line_to(cr, ends[2], ends[3]);
+    }
+    cairo_stroke(cr);
+    cairo_destroy(cr);
+    cairo_surface_finish(surface);
+    int result = cairo_surface_status(surface) != CAIRO_STATUS_SUCCESS;
+    cairo_surface_destroy(surface);
+    free(s.ends.data);
+    return result;
+}
+
+/* Reads a .dae through libassimp into DXF text: one polyface POLYLINE a mesh, Z up, larger faces as fans. */
+static int dae_to_dxf(const char *source, const char *dest)
+{
+    const struct aiScene *scene = aiImportFile(source, aiProcess_PreTransformVertices);
+    FILE *f;
+    if (scene == NULL || scene->mNumMeshes == 0 || (f = fopen(dest, "w")) == NULL)
+    {
+        aiReleaseImport(scene);
+        return 1;
+    }
+    fputs("0\nSECTION\n2\nENTITIES\n", f);
+    for (unsigned m = 0; m < scene->mNumMeshes; m++)
+    {
+        const struct aiMesh *mesh = scene->mMeshes[m];
+        unsigned faces = 0;
+        for (unsigned i = 0; i < mesh->mNumFaces; i++)
+            faces += mesh->mFaces[i].mNumIndices >= 3 ? (mesh->mFaces[i].mNumIndices == 4 ? 1 : mesh->mFaces[i].mNumIndices - 2) : 0;
+        fprintf(f, "0\nPOLYLINE\n8\n0\n66\n1\n70\n64\n71\n%u\n72\n%u\n", mesh->mNumVertices, faces);
+        for (unsigned v = 0; v < mesh->mNumVertices; v++)
+        {
+            const struct aiVector3D *p = &mesh->mVertices[v];
+            fprintf(f, "0\nVERTEX\n8\n0\n10\n%.17g\n20\n%.17g\n30\n%.17g\n70\n192\n", p->x, -p->z + 0.0, p->y);
+        }
+        for (unsigned i = 0; i < mesh->mNumFaces; i++)
+        {
+            const unsigned *index = mesh->mFaces[i].mIndices, n = mesh->mFaces[i].mNumIndices;
+            for (unsigned k = 1; k + 1 < n; k++)
+            {
+                unsigned fourth = n == 4 ? index[3] + 1 : 0;
+                fprintf(f, "0\nVERTEX\n8\n0\n10\n0\n20\n0\n30\n0\n70\n128\n71\n%u\n72\n%u\n73\n%u\n74\n%u\n", index[0] + 1, index[k] + 1, index[k + 1] + 1, fourth);
+                if (n == 4)
+                    break;
+            }
+        }
+        fputs("0\nSEQEND\n", f);
+    }
+    fputs("0\nENDSEC\n0\nEOF\n", f);
+    aiReleaseImport(scene);
+    return fclose(f) != 0;
+}
+
+/* Runs pstoedit on page pageindex of a PDF, with the password that findfile gave when the PDF asked for one. */
+static int pdf_to_dxf(const char *source, const char *dest, findfile_fn findfile, int pageindex)
+{
+    char *password = NULL;
+    PopplerDocument *document = open_pdf(source, findfile, &password);
+    if (document == NULL)
+        return 1;
+    int page = (pageindex < 0 ? 0 : pageindex) + 1, pages = poppler_document_get_n_pages(document);
+    g_object_unref(document);
+    int result = 1;
+    if (page <= pages)
+    {
+        char number[16], psarg[PATH_MAX] = "-dNEWPDF=false";
+        snprintf(number, sizeof number, "%d", page);
+        if (password != NULL)
+            snprintf(psarg, sizeof psarg, "-dNEWPDF=false -sPDFPassword=%s", password);
+        char *const argv[] = { "pstoedit", "-q", "-page", number, "-xscale", "72", "-yscale", "72", "-psarg", psarg,
+            "-f", "dxf:-polyaslines", (char *)source, (char *)dest, NULL };
+        posix_spawn_file_actions_t actions;
+        posix_spawn_file_actions_init(&actions);
+        posix_spawn_file_actions_addopen(&actions, 1, "/dev/null", O_WRONLY, 0);
+        posix_spawn_file_actions_addopen(&actions, 2, "/dev/null", O_WRONLY, 0);
+        pid_t pid;
+        int status;
+        remove(dest);
+        if (posix_spawnp(&pid, "pstoedit", &actions, NULL, argv, environ) == 0 && waitpid(pid, &status, 0) == pid)
+        {
+            size_t size;
+            char *data = read_file(dest, &size);
+            result = data == NULL || is_dxf_text(data) == 0;
+            free(data);
+        }
+        posix_spawn_file_actions_destroy(&actions);
+    }
+    free(password);
+    return result;
+}
+
+/*
+ * A .pdf page goes through pstoedit and a .dae through libassimp, each to DXF text. Any other source must be DXF
+ * text: to a .dae it goes through libassimp, to a .svg it is drawn through cairo, else it is copied.
+ */
 int Convert(const char *source, const char *dest, const char *version, progress_fn progress, findfile_fn findfile, int pageindex)
 {
     (void)version;
     progress(0, "Converting");
-    size_t len = strlen(source);
     int result = 1;
-    if (len > 4 && strcasecmp(source + len - 4, ".pdf") == 0)
-    {
-        double w, h;
-        FILE *f;
-        if (PDF_GetPageSizeByIndex(source, pageindex, &w, &h, progress, findfile) == 0 && (f = fopen(dest, "w")) != NULL)
-        {
-            fputs("0\nSECTION\n2\nENTITIES\n", f);
-            put_line(f, 0, 0, w, 0);
-            put_line(f, w, 0, w, h);
-            put_line(f, w, h, 0, h);
-            put_line(f, 0, h, 0, 0);
-            fputs("0\nENDSEC\n0\nEOF\n", f);
-            result = fclose(f) != 0;
-        }
-    }
+    if (has_extension(source, ".pdf"))
+        result = pdf_to_dxf(source, dest, findfile, pageindex);
+    else if (has_extension(source, ".dae"))
+        result = dae_to_dxf(source, dest);
     else
     {
         size_t size;
         char *data = read_file(source, &size);
         FILE *f;
-        if (data != NULL && is_dxf_text(data) && (f = fopen(dest, "wb")) != NULL)
+        if (data == NULL || is_dxf_text(data) == 0)
+            result = 1;
+        else if (has_extension(dest, ".dae"))
+        {
+            const struct aiScene *scene = aiImportFile(source, 0);
+            result = scene == NULL || aiExportScene(scene, "collada", dest, 0) != aiReturn_SUCCESS;
+            aiReleaseImport(scene);
+        }
+        else if (has_extension(dest, ".svg"))
+            result = dxf_to_svg(data, dest);
+        else if ((f = fopen(dest, "wb")) != NULL)
         {
             fwrite(data, 1, size, f);
             result = fclose(f) != 0;

@@ -1,8 +1,11 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using VectorDraw.Professional.vdFigures;
 using VectorDraw.Professional.vdObjects;
+using VectorDraw.Professional.vdPrimaries;
 using Xunit;
 
 namespace vdxFcnv.Tests
@@ -62,7 +65,7 @@ namespace vdxFcnv.Tests
                 Assert.Equal("Model.pdf", dwf.Model.Printer.PrinterName);
                 Assert.False(ConversionUtilities.OpenDwf(ws.NewDocument(), ws.PathOf("a.dgn")));
 
-                foreach (string name in new[] { "a.dae", "a.step", "a.stp" })
+                foreach (string name in new[] { "a.step", "a.stp" })
                 {
                     vdDocument document = ws.NewDocument();
                     Assert.True(ConversionUtilities.OpenDwg(document, Drawing(ws, name)));
@@ -98,22 +101,38 @@ namespace vdxFcnv.Tests
                     Assert.True(ConversionUtilities.OpenDwg(back, ws.PathOf(name)));
                     AssertLineAndPolyface(back);
                 }
-                Assert.True(ConversionUtilities.ExportSVG_DWF(ws.PathOf("out.svg"), LinesAndPolyface(ws), null));
-                Assert.Contains("ENTITIES", File.ReadAllText(ws.PathOf("out.svg")));
             }
         }
 
         [Fact]
-        public void SaveDwg_to_dae_writes_the_meshes_and_refuses_a_drawing_without_faces()
+        public void ExportSVG_DWF_writes_an_svg_that_strokes_the_lines_and_face_edges()
         {
             using (Workspace ws = new Workspace())
             {
-                Assert.True(ConversionUtilities.SaveDwg(LinesAndPolyface(ws), ws.PathOf("out.dae")));
+                Assert.True(ConversionUtilities.ExportSVG_DWF(ws.PathOf("out.svg"), LinesAndPolyface(ws), null));
+
+                XDocument svg = XDocument.Load(ws.PathOf("out.svg"));
+                Assert.Equal("svg", svg.Root.Name.LocalName);
+                Assert.Equal(5, Regex.Matches(string.Join(" ", svg.Descendants().Select(e => (string)e.Attribute("d"))), "L").Count);
+            }
+        }
+
+        [Fact]
+        public void SaveDwg_to_dae_writes_collada_that_OpenDwg_reads_as_one_mesh_and_refuses_a_drawing_without_faces()
+        {
+            using (Workspace ws = new Workspace())
+            {
+                vdDocument document = LinesAndPolyface(ws);
+                Workspace.Polyface(document, new double[] { 2, 0, 1, 3, 0, 1, 3, 1, 2 }, 1, 2, 3, 1, -1);
+
+                Assert.True(ConversionUtilities.SaveDwg(document, ws.PathOf("out.dae")));
+
+                Assert.Equal("COLLADA", XDocument.Load(ws.PathOf("out.dae")).Root.Name.LocalName);
                 vdDocument back = ws.NewDocument();
                 Assert.True(ConversionUtilities.OpenDwg(back, ws.PathOf("out.dae")));
-                vdPolyface polyface = Assert.Single(Workspace.Entities<vdPolyface>(back));
-                Assert.Empty(Workspace.Entities<vdLine>(back));
-                Assert.Equal("(0,0,0) (1,0,0) (1,1,0) (0,1,0)", Workspace.Points(polyface.VertexList));
+                vdPolyface polyface = Assert.IsType<vdPolyface>(Assert.Single(back.Model.Entities.Cast<vdFigure>()));
+                Assert.Equal("(0,0,0) (1,0,0) (1,1,0) (0,1,0) (2,0,1) (3,0,1) (3,1,2)", Workspace.Points(polyface.VertexList));
+                Assert.Equal(VectorDraw.Render.vdRender.Mode.Render, back.Model.RenderMode);
 
                 vdDocument lines = ws.NewDocument();
                 Workspace.Line(lines, 0, 0, 1, 1);
@@ -169,19 +188,29 @@ namespace vdxFcnv.Tests
         }
 
         [Fact]
-        public void Example_turns_a_dwg_into_dxf_and_dae_and_a_pdf_into_dxf()
+        public void Example_turns_a_dwg_into_dxf_and_svg_an_obj_into_dae_and_back_and_a_pdf_into_dxf()
         {
             using (Workspace ws = new Workspace())
             {
                 string dwg = Drawing(ws, "in.dwg");
                 Assert.Contains("in.dwg: 2 entities", ExampleTests.Run(dwg, ws.PathOf("out.dxf")));
-                ExampleTests.Run(dwg, ws.PathOf("out.dae"));
-                File.WriteAllBytes(ws.PathOf("in.pdf"), Inputs.TwoPagePdf());
-                Assert.Contains("in.pdf: 4 entities", ExampleTests.Run(ws.PathOf("in.pdf"), ws.PathOf("page.dxf")));
-
                 Assert.Equal(2, ExampleTests.EntitiesIn(ws, ws.PathOf("out.dxf")));
-                Assert.Equal(1, ExampleTests.EntitiesIn(ws, ws.PathOf("out.dae")));
-                Assert.Equal(4, ExampleTests.EntitiesIn(ws, ws.PathOf("page.dxf")));
+                ExampleTests.Run(ws.PathOf("out.dxf"), ws.PathOf("out.svg"));
+                Assert.Equal("svg", XDocument.Load(ws.PathOf("out.svg")).Root.Name.LocalName);
+
+                string obj = ws.Write("in.obj", "v 0 0 0\nv 1 0 0\nv 1 1 0.5\nv 0 1 0.5\nf 1 2 3 4\n");
+                ExampleTests.Run(obj, ws.PathOf("mesh.dae"));
+                ExampleTests.Run(ws.PathOf("mesh.dae"), ws.PathOf("out.obj"));
+                vdDocument back = ws.NewDocument();
+                Assert.True(back.Open(ws.PathOf("out.obj")));
+                Assert.Equal("(0,0,0) (1,0,0) (1,1,0.5) (0,1,0.5)", Workspace.Points(Workspace.Entities<vdPolyface>(back).SelectMany(p => p.VertexList)));
+
+                File.WriteAllBytes(ws.PathOf("in.pdf"), Inputs.TwoPagePdf());
+                Assert.Contains("in.pdf: 1 entities", ExampleTests.Run(ws.PathOf("in.pdf"), ws.PathOf("page.dxf")));
+                vdDocument page = ws.NewDocument();
+                Assert.True(page.Open(ws.PathOf("page.dxf")));
+                vdLine line = Assert.Single(Workspace.Entities<vdLine>(page));
+                Assert.Equal("(0,0,0) (200,100,0)", Workspace.Points(new[] { line.StartPoint, line.EndPoint }));
             }
         }
     }

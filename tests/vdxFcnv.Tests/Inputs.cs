@@ -9,17 +9,21 @@ namespace vdxFcnv.Tests
     /// <summary>Small input files made here: a PDF, a placeable WMF, DXF text with a thumbnail.</summary>
     public static class Inputs
     {
-        /// <summary>Two pages, 200 x 100 and 300 x 400 points, each with a thick line from the lower left corner to (300, 400).</summary>
+        /// <summary>
+        /// Two pages, 200 x 100 points with a line to (200, 100), and 300 x 400 points with its two diagonals; every line is
+        /// 20 points thick.
+        /// </summary>
         public static byte[] TwoPagePdf()
         {
-            const string content = "20 w 0 0 m 300 400 l S";
+            string[] contents = { "20 w 0 0 m 200 100 l S", "20 w 0 0 m 300 400 l S 0 400 m 300 0 l S" };
             string[] objects =
             {
                 "<< /Type /Catalog /Pages 2 0 R >>",
                 "<< /Type /Pages /Kids [3 0 R 4 0 R] /Count 2 >>",
                 "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 100] /Contents 5 0 R >>",
-                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 300 400] /Contents 5 0 R >>",
-                "<< /Length " + content.Length + " >>\nstream\n" + content + "\nendstream",
+                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 300 400] /Contents 6 0 R >>",
+                "<< /Length " + contents[0].Length + " >>\nstream\n" + contents[0] + "\nendstream",
+                "<< /Length " + contents[1].Length + " >>\nstream\n" + contents[1] + "\nendstream",
             };
             StringBuilder pdf = new StringBuilder("%PDF-1.4\n");
             List<int> offsets = new List<int>();

@@ -21,7 +21,7 @@ namespace vdxFcnv.Tests
         }
 
         [Fact]
-        public void openpdf_of_the_second_page_gives_its_outline()
+        public void openpdf_of_the_second_page_gives_its_lines_in_points()
         {
             using (Workspace ws = new Workspace())
             {
@@ -30,7 +30,7 @@ namespace vdxFcnv.Tests
 
                 Assert.Equal(0, ConversionUtilities.openpdf(document, ws.PathOf("two.pdf"), 1));
 
-                Assert.Equal("(0,0,0) (300,0,0) (300,0,0) (300,400,0) (300,400,0) (0,400,0) (0,400,0) (0,0,0)", Lines(document));
+                Assert.Equal("(0,0,0) (300,400,0) (0,400,0) (300,0,0)", Lines(document));
                 Assert.Equal("Model.pdf", document.Model.Printer.PrinterName);
             }
         }
@@ -50,7 +50,7 @@ namespace vdxFcnv.Tests
                 using (Bitmap preview = ConversionUtilities.PDFPageBitmapPreview(document, pdf, 1, 60, 80))
                 {
                     Assert.True(preview.GetPixel(30, 40).GetBrightness() < 0.2);   // on the line
-                    Assert.True(preview.GetPixel(2, 2).GetBrightness() > 0.9);     // white paper
+                    Assert.True(preview.GetPixel(30, 5).GetBrightness() > 0.9);     // white paper
                 }
 
                 Assert.Equal(-1, ConversionUtilities.PDFGetPageCount(document, ws.PathOf("none.pdf")));
@@ -86,6 +86,8 @@ namespace vdxFcnv.Tests
                 Assert.Equal(-1, ConversionUtilities.PDFGetPageCount(document, pdf));
                 given = "user";   // the wrong password was forgotten, so the event is asked again
                 Assert.Equal(2, ConversionUtilities.PDFGetPageCount(document, pdf));
+                Assert.Equal(0, ConversionUtilities.openpdf(document, pdf, 1));
+                Assert.Equal("(0,0,0) (300,400,0) (0,400,0) (300,0,0)", Lines(document));
             }
         }
 
