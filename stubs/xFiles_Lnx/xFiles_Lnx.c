@@ -372,6 +372,12 @@ static int dxf_to_svg(char *text, const char *dest)
     return result;
 }
 
+/* The face records of a face of n corners: one for a triangle or a quad, a fan of triangles for more, none for fewer. */
+static unsigned face_records(unsigned n)
+{
+    return n == 4 ? 1 : n < 3 ? 0 : n - 2;
+}
+
 /* Reads a .dae through libassimp into DXF text: one polyface POLYLINE a mesh, Z up, larger faces as fans. */
 static int dae_to_dxf(const char *source, const char *dest)
 {
@@ -388,7 +394,7 @@ static int dae_to_dxf(const char *source, const char *dest)
         const struct aiMesh *mesh = scene->mMeshes[m];
         unsigned faces = 0;
         for (unsigned i = 0; i < mesh->mNumFaces; i++)
-            faces += mesh->mFaces[i].mNumIndices >= 3 ? (mesh->mFaces[i].mNumIndices == 4 ? 1 : mesh->mFaces[i].mNumIndices - 2) : 0;
+            faces += face_records(mesh->mFaces[i].mNumIndices);
         fprintf(f, "0\nPOLYLINE\n8\n0\n66\n1\n70\n64\n71\n%u\n72\n%u\n", mesh->mNumVertices, faces);
         for (unsigned v = 0; v < mesh->mNumVertices; v++)
         {
@@ -398,13 +404,9 @@ static int dae_to_dxf(const char *source, const char *dest)
         for (unsigned i = 0; i < mesh->mNumFaces; i++)
         {
             const unsigned *index = mesh->mFaces[i].mIndices, n = mesh->mFaces[i].mNumIndices;
-            for (unsigned k = 1; k + 1 < n; k++)
-            {
-                unsigned fourth = n == 4 ? index[3] + 1 : 0;
-                fprintf(f, "0\nVERTEX\n8\n0\n10\n0\n20\n0\n30\n0\n70\n128\n71\n%u\n72\n%u\n73\n%u\n74\n%u\n", index[0] + 1, index[k] + 1, index[k + 1] + 1, fourth);
-                if (n == 4)
-                    break;
-            }
+            for (unsigned k = 1; k <= face_records(n); k++)
+                fprintf(f, "0\nVERTEX\n8\n0\n10\n0\n20\n0\n30\n0\n70\n128\n71\n%u\n72\n%u\n73\n%u\n74\n%u\n", index[0] + 1, index[k] + 1,
+                    index[k + 1] + 1, n == 4 ? index[3] + 1 : 0);
         }
         fputs("0\nSEQEND\n", f);
     }
