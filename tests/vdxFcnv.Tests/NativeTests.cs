@@ -115,6 +115,7 @@ namespace vdxFcnv.Tests
                 vdDocument document = ws.NewDocument();
 
                 Assert.True(ConversionUtilities.OpenSAT(document, sat));
+                Assert.Empty(document.FreezeActionsStack);
 
                 var lines = Workspace.Entities<vdLine>(document);
                 Assert.Equal(12, lines.Count);
@@ -127,7 +128,9 @@ namespace vdxFcnv.Tests
                 Assert.Equal(36, lines.Sum(l => l.EndPoint.x - l.StartPoint.x + l.EndPoint.y - l.StartPoint.y + l.EndPoint.z - l.StartPoint.z));
 
                 string empty = ws.Write("empty.sat", "700 0 1 0\n@7 vdxFcnv\nbody $-1 -1 $-1 $1 $-1 $2 #\nEnd-of-ACIS-data\n");
-                Assert.False(ConversionUtilities.OpenSAT(ws.NewDocument(), empty));
+                vdDocument refused = ws.NewDocument();
+                Assert.False(ConversionUtilities.OpenSAT(refused, empty));
+                Assert.Empty(refused.FreezeActionsStack);
                 Assert.Contains("Error Open " + empty + " : ", ws.Errors);
             }
         }

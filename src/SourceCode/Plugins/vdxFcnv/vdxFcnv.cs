@@ -69,13 +69,14 @@ namespace vdxFcnv
                 {
                     String outfilename = documentConverter.getTempFileName(filetypeExtension);
                     MemoryStream outstream = null;
+                    BinaryReader reader = null;
                     try
                     {
                         if (document.SaveAs(outfilename) == true)
                         {
                             int Buflen = 4096;
                             outstream = new MemoryStream();
-                            BinaryReader reader = new BinaryReader(File.OpenRead(outfilename));
+                            reader = new BinaryReader(File.OpenRead(outfilename));
                             byte[] buffer;
                             do
                             {
@@ -89,9 +90,12 @@ namespace vdxFcnv
                     catch (Exception exc)
                     {
                         document.RaiseGenericError("vdDocument.Save", exc.Message);
+                        outstream = null;
                     }
                     finally
                     {
+                        if (reader != null)
+                            reader.Close();
                         if (File.Exists(outfilename))
                             File.Delete(outfilename);
                     }
@@ -126,10 +130,11 @@ namespace vdxFcnv
                 {
                     String filename = documentConverter.getTempFileName(filetypeExtension);
                     bool res = false;
+                    BinaryWriter writer = null;
                     try
                     {
                         int Buflen = 4096;
-                        BinaryWriter writer = new BinaryWriter(File.OpenWrite(filename));
+                        writer = new BinaryWriter(File.OpenWrite(filename));
 
                         BinaryReader reader = new BinaryReader(stream);
                         byte[] buffer;
@@ -147,6 +152,8 @@ namespace vdxFcnv
                     }
                     finally
                     {
+                        if (writer != null)
+                            writer.Close();
                         if (File.Exists(filename))
                             File.Delete(filename);
                     }
@@ -269,6 +276,7 @@ namespace vdxFcnv
                             break;
                         arr.AddItem(Encoding.ASCII.GetBytes(str));
                     } while (str != null);
+                    reader.Close();
 
 
                     byte[] data = AcisDataToProxyRecords(arr);
@@ -298,6 +306,8 @@ namespace vdxFcnv
                 if (res == false)
                     document.RaiseGenericError(string.Format("Error Open {0} ", fileName), error);
 
+                document.FreezeActionsStack.Pop();
+                document.UndoHistory.PopEnable();
                 return res;
             }
         }
@@ -778,13 +788,15 @@ namespace vdxFcnv
             lock (document)
             {
                 bool res = true;
+                StreamWriter mtl_writer = null;
+                StreamWriter writer = null;
                 try
                 {
                     String mtlfile = filename.Substring(0, filename.Length - 4) + ".mtl";
                     StringArray files = new StringArray();
                     files.AddItem(mtlfile);
-                    StreamWriter mtl_writer = new StreamWriter(mtlfile);
-                    StreamWriter writer = new StreamWriter(filename);
+                    mtl_writer = new StreamWriter(mtlfile);
+                    writer = new StreamWriter(filename);
                     writer.WriteLine(string.Format("mtllib {0}.mtl", Path.GetFileNameWithoutExtension(filename)));
                     RenderFormats.PrimitiveRender3d.PrimitivesRender primRender = VectorDraw.Render.PrimitivesExport.Export(document);
                     document.MeterProgress.start("Converting Entities", (long)primRender.items.Count);
@@ -901,6 +913,13 @@ namespace vdxFcnv
                     document.RaiseGenericError("vdDocument.Save", exc.Message);
                     res = false;
                 }
+                finally
+                {
+                    if (writer != null)
+                        writer.Close();
+                    if (mtl_writer != null)
+                        mtl_writer.Close();
+                }
                 return res;
             }
         }
@@ -910,9 +929,10 @@ namespace vdxFcnv
             filename = filename.Substring(0, filename.Length - 4) + ".mtl";
             vdXProperties props = new vdXProperties();
             vdXProperties curritem = null;
+            TextReader reader = null;
             try
             {
-                TextReader reader = new StreamReader(filename);
+                reader = new StreamReader(filename);
                 String line = reader.ReadLine();
                 while (line != null)
                 {
@@ -969,7 +989,7 @@ namespace vdxFcnv
                     else if (curritem != null && line.StartsWith("d", StringComparison.InvariantCultureIgnoreCase) == true)
                     {
                         String[] str = line.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                        if (str.Length == 2)
+                        if (str.Length == 2 && string.Compare(str[0], "d", true) == 0)
                         {
                             byte d = (byte)(double.Parse(str[1], Activator.GetNumberFormat()) * 255);
                             if (d == 0)
@@ -992,6 +1012,11 @@ namespace vdxFcnv
                 }
             }
             catch { }
+            finally
+            {
+                if (reader != null)
+                    reader.Close();
+            }
             return props;
         }
 
@@ -1290,6 +1315,10 @@ namespace vdxFcnv
                 catch (System.Exception exc)
                 {
                     document.RaiseGenericError("vdDocument.Open", exc.Message);
+                }
+                finally
+                {
+                    reader.Close();
                 }
 
                 document.EnsureDefaults();
@@ -1957,9 +1986,10 @@ namespace vdxFcnv
             if (documentConverter.UseMono == true)
             {
                 documentConverter.documentConverter_events cfunctions = new documentConverter.documentConverter_events(document);
+                Bitmap bmp = null;
                 try
                 {
-                    Bitmap bmp = new Bitmap(width, height);
+                    bmp = new Bitmap(width, height);
                     System.Drawing.Imaging.BitmapData data = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
                     int result = documentConverter.lnx_PDF_RenderPageToBitmap(pdffilename, pageid, bmp.Width, bmp.Height, data.Scan0, data.Stride, cfunctions.fptr, cfunctions.fptr2);
                     bmp.UnlockBits(data);
@@ -1977,6 +2007,8 @@ namespace vdxFcnv
                     if (document != null)
                         document.RaiseGenericError("PDFPageBitmapPreview", exc.Message);
                 }
+                if (ret == null && bmp != null)
+                    bmp.Dispose();
                 cfunctions.Free();
                 return ret;
             }
