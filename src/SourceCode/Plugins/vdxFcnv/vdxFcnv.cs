@@ -192,21 +192,21 @@ namespace vdxFcnv
 
                 if (documentConverter.UseMono == true)
                 {
-                    IntPtr _depencydata = IntPtr.Zero;
-                    int datasize = documentConverter.lnx_GetThumbnailImage(filename, ref _depencydata);
-                    if (_depencydata != IntPtr.Zero)
+                    IntPtr _imagedata = IntPtr.Zero;
+                    int datasize = documentConverter.lnx_GetThumbnailImage(filename, ref _imagedata);
+                    if (_imagedata != IntPtr.Zero)
                     {
 
-                        byte[] depencydata = new byte[datasize];
-                        Marshal.Copy(_depencydata, depencydata, 0, datasize);
+                        byte[] imagedata = new byte[datasize];
+                        Marshal.Copy(_imagedata, imagedata, 0, datasize);
 
                         try
                         {
-                            documentConverter.lnx_FreeMemory(_depencydata);
+                            documentConverter.lnx_FreeMemory(_imagedata);
                         }
                         catch { }
 
-                        return new ByteArray(depencydata);
+                        return new ByteArray(imagedata);
                     }
 
                     return null;
@@ -1526,15 +1526,15 @@ namespace vdxFcnv
                 if (documentConverter.UseMono == true)
                 {
                     int datasize = 0;
-                    IntPtr _depencydata = documentConverter.lnx_ToleranceDataToProxy(text, inspt.x, inspt.y, inspt.z, normal.x, normal.y, normal.z, direction.x, direction.y, direction.z, TextColor.ToInt32(), TextHeight, ScaleFactor, DimLineColor.ToInt32(), ref datasize);
-                    if (_depencydata != IntPtr.Zero)
+                    IntPtr _rdata = documentConverter.lnx_ToleranceDataToProxy(text, inspt.x, inspt.y, inspt.z, normal.x, normal.y, normal.z, direction.x, direction.y, direction.z, TextColor.ToInt32(), TextHeight, ScaleFactor, DimLineColor.ToInt32(), ref datasize);
+                    if (_rdata != IntPtr.Zero)
                     {
                         rdata = new byte[datasize];
-                        Marshal.Copy(_depencydata, rdata, 0, datasize);
+                        Marshal.Copy(_rdata, rdata, 0, datasize);
 
                         try
                         {
-                            documentConverter.lnx_FreeMemory(_depencydata);
+                            documentConverter.lnx_FreeMemory(_rdata);
                         }
                         catch { }
 
@@ -1572,33 +1572,33 @@ namespace vdxFcnv
                         byte[] dxfbytearray = dxfbytes.ToByteArray();
                         IntPtr _dxfbytearray = Marshal.AllocCoTaskMem(dxfbytearray.Length);
                         Marshal.Copy(dxfbytearray, 0, _dxfbytearray, dxfbytearray.Length);
-                        IntPtr _depencydata = IntPtr.Zero;
+                        IntPtr _imagedata = IntPtr.Zero;
                         int datasize = 0;
-                        int Dependencyvalue = documentConverter.lnx_OleBytesToImageBytes(_dxfbytearray, dxfbytearray.Length, ref width, ref height, ref _depencydata, ref datasize);
+                        int imagetype = documentConverter.lnx_OleBytesToImageBytes(_dxfbytearray, dxfbytearray.Length, ref width, ref height, ref _imagedata, ref datasize);
                         Marshal.FreeCoTaskMem(_dxfbytearray);
-                        if (_depencydata != IntPtr.Zero)
+                        if (_imagedata != IntPtr.Zero)
                         {
 
-                            ByteArray depencydata = null;
+                            ByteArray imagedata = null;
 
-                            if (Dependencyvalue == 0)
+                            if (imagetype == 0)
                             {
-                                depencydata = new ByteArray();
+                                imagedata = new ByteArray();
 
-                                byte* matrix2idx = (byte*)_depencydata;
+                                byte* pbyte = (byte*)_imagedata;
                                 for (int i = 0; i < datasize; i++)
                                 {
-                                    depencydata.AddItem(*matrix2idx++);
+                                    imagedata.AddItem(*pbyte++);
                                 }
                             }
-                            else if (Dependencyvalue == 1)
+                            else if (imagetype == 1)
                             {
                                 MemoryStream ms = new MemoryStream();
 
-                                byte[] before = new byte[datasize];
-                                Marshal.Copy(_depencydata, before, 0, datasize);
+                                byte[] metafilebytes = new byte[datasize];
+                                Marshal.Copy(_imagedata, metafilebytes, 0, datasize);
 
-                                ms.Write(before, 0, datasize);
+                                ms.Write(metafilebytes, 0, datasize);
                                 ms.Flush();
                                 ms.Seek(0, SeekOrigin.Begin);
 
@@ -1619,7 +1619,7 @@ namespace vdxFcnv
 
                                             MemoryStream ms2 = new MemoryStream();
                                             bitmap.Save(ms2, System.Drawing.Imaging.ImageFormat.Bmp);
-                                            depencydata = new ByteArray(ms2.ToArray());
+                                            imagedata = new ByteArray(ms2.ToArray());
                                         }
                                     }
                                 }
@@ -1629,14 +1629,14 @@ namespace vdxFcnv
                                 }
                             }
 
-                            documentConverter.lnx_FreeMemory(_depencydata);
+                            documentConverter.lnx_FreeMemory(_imagedata);
 
-                            if (depencydata != null)
+                            if (imagedata != null)
                             {
                                 ret = new vdImageDef(document);
                                 ret.Name = document.Images.getUniqueTableName("OLE2DXF");
 
-                                ret.InternalSetBytes(depencydata);
+                                ret.InternalSetBytes(imagedata);
                             }
                         }
 
@@ -1693,10 +1693,10 @@ namespace vdxFcnv
 
                                 ret = new ByteArray();
 
-                                byte* matrix2idx = (byte*)_ret;
+                                byte* pbyte = (byte*)_ret;
                                 for (int i = 0; i < ndata; i++)
                                 {
-                                    ret.AddItem(*matrix2idx++);
+                                    ret.AddItem(*pbyte++);
                                 }
 
                                 documentConverter.lnx_FreeMemory(_ret);
@@ -1755,20 +1755,20 @@ namespace vdxFcnv
 
                 byte[] rdata = null;
 
-                IntPtr _depencydata = IntPtr.Zero;
+                IntPtr _rdata = IntPtr.Zero;
 
                 if (documentConverter.UseMono == true)
                 {
                     int datasize = 0;
-                    _depencydata = documentConverter.lnx_ACISDataToProxy(bdata, bdata.Length, ref datasize);
-                    if (_depencydata != IntPtr.Zero)
+                    _rdata = documentConverter.lnx_ACISDataToProxy(bdata, bdata.Length, ref datasize);
+                    if (_rdata != IntPtr.Zero)
                     {
                         rdata = new byte[datasize];
-                        Marshal.Copy(_depencydata, rdata, 0, datasize);
+                        Marshal.Copy(_rdata, rdata, 0, datasize);
 
                         try
                         {
-                            documentConverter.lnx_FreeMemory(_depencydata);
+                            documentConverter.lnx_FreeMemory(_rdata);
                         }
                         catch { }
 
@@ -2160,15 +2160,15 @@ namespace vdxFcnv
                 if (documentConverter.UseMono == true)
                 {
                     int datasize = 0;
-                    IntPtr _depencydata = documentConverter.lnx_MtextContentsToRtf(mtextContents, ref datasize);
-                    if (_depencydata != IntPtr.Zero)
+                    IntPtr _rdata = documentConverter.lnx_MtextContentsToRtf(mtextContents, ref datasize);
+                    if (_rdata != IntPtr.Zero)
                     {
                         byte[] rdata = new byte[datasize];
-                        Marshal.Copy(_depencydata, rdata, 0, datasize);
+                        Marshal.Copy(_rdata, rdata, 0, datasize);
 
                         try
                         {
-                            documentConverter.lnx_FreeMemory(_depencydata);
+                            documentConverter.lnx_FreeMemory(_rdata);
                         }
                         catch { }
 
@@ -2209,15 +2209,15 @@ namespace vdxFcnv
                 if (documentConverter.UseMono == true)
                 {
                     int datasize = 0;
-                    IntPtr _depencydata = documentConverter.lnx_RtfToMtextContents(rtfContents, ref datasize);
-                    if (_depencydata != IntPtr.Zero)
+                    IntPtr _rdata = documentConverter.lnx_RtfToMtextContents(rtfContents, ref datasize);
+                    if (_rdata != IntPtr.Zero)
                     {
                         byte[] rdata = new byte[datasize];
-                        Marshal.Copy(_depencydata, rdata, 0, datasize);
+                        Marshal.Copy(_rdata, rdata, 0, datasize);
 
                         try
                         {
-                            documentConverter.lnx_FreeMemory(_depencydata);
+                            documentConverter.lnx_FreeMemory(_rdata);
                         }
                         catch { }
 
