@@ -1041,10 +1041,10 @@ namespace vdxFcnv
                 {
                     int sign = 1;
 
-                    int ppp = pface.FaceList[j];
-                    if (ppp < 0)
+                    int signedidx = pface.FaceList[j];
+                    if (signedidx < 0)
                         sign = -1;
-                    idx = (ppp * sign);
+                    idx = (signedidx * sign);
 
                     p = VertexList[idx - 1];
 
@@ -1346,12 +1346,12 @@ namespace vdxFcnv
             DoubleArray texcoords = polyface.TexCoords;
             polyface.PenColor = polyfaces[0].PenColor;
             Color polyfacecolor = polyface.PenColor.SystemColor;
-            bool isSameColor = false;
+            bool hasDifferentColors = false;
             int cnt_images = 0;
             foreach (vdPolyface face in polyfaces)
             {
                 if (face.PenColor.SystemColor.Equals(polyfacecolor) == false)
-                    isSameColor = true;
+                    hasDifferentColors = true;
 
 
 
@@ -1366,31 +1366,31 @@ namespace vdxFcnv
             for (int i = 0; i < polyfaces.Count; i++)
             {
 
-                vdPolyface facee = polyfaces[i];
-                Color color = facee.PenColor.SystemColor;
+                vdPolyface face = polyfaces[i];
+                Color color = face.PenColor.SystemColor;
 
                 if (cnt_images > 0)
-                    polyface.MappedImages.AddItem(new vdMappedImage(facee.PenColor.MaterialImage, new Matrix()));
+                    polyface.MappedImages.AddItem(new vdMappedImage(face.PenColor.MaterialImage, new Matrix()));
 
-                polyface.MergePolyface(facee);
-                if (isSameColor == true)
+                polyface.MergePolyface(face);
+                if (hasDifferentColors == true)
                 {
                     polyface.GradientColors.IsIndexed = true;
-                    for (int j = polyface.VertexList.Count - facee.VertexList.Count; j < polyface.VertexList.Count; j++)
+                    for (int j = polyface.VertexList.Count - face.VertexList.Count; j < polyface.VertexList.Count; j++)
                         polyface.GradientColors.SetAt(j, color);
                 }
 
                 if (cnt_images > 0)
                 {
-                    for (int j = polyface.FaceList.Count - facee.FaceList.Count; j < polyface.FaceList.Count; j += 5)
+                    for (int j = polyface.FaceList.Count - face.FaceList.Count; j < polyface.FaceList.Count; j += 5)
                         polyface.FaceList[j + 4] = i;
 
-                    DoubleArray texfacecoords = facee.TexCoords;
+                    DoubleArray texfacecoords = face.TexCoords;
                     if (texfacecoords == null)
                     {
                         texfacecoords = new DoubleArray();
-                        int tmpc = (facee.FaceList.Count / 5) * 4 * 2;
-                        for (int j = 0; j < tmpc; j++)
+                        int cnt_texcoords = (face.FaceList.Count / 5) * 4 * 2;
+                        for (int j = 0; j < cnt_texcoords; j++)
                         {
                             texfacecoords.Add(0);
                         }
