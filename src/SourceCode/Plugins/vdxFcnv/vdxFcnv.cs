@@ -2753,13 +2753,13 @@ namespace vdxFcnv
                     vdPolyface polyface = new vdPolyface(mdocument);
                     polyface.Flag = VectorDraw.Render.PolyFaceFlags.TEXTURE;
 
-                    Dictionary<int, Int32Array> cacheedfaces = new Dictionary<int, Int32Array>();
+                    Dictionary<int, Int32Array> cachedfaces = new Dictionary<int, Int32Array>();
                     Dictionary<int, DoubleArray> cachedtexfaces = new Dictionary<int, DoubleArray>();
-                    cacheedfaces.Add(-1, new Int32Array());
+                    cachedfaces.Add(-1, new Int32Array());
                     cachedtexfaces.Add(-1, new DoubleArray());
                     for (int i = 0; i < images.Count; i++)
                     {
-                        cacheedfaces.Add(i, new Int32Array());
+                        cachedfaces.Add(i, new Int32Array());
                         cachedtexfaces.Add(i, new DoubleArray());
                         polyface.MappedImages.AddItem(new vdMappedImage(mdocument.Images.Add(images[i]), new Matrix()));
                     }
@@ -2767,7 +2767,7 @@ namespace vdxFcnv
                     for (int i = 0; i < textures.Count; i++)
                     {
                         Int32 textureid = textures[i];
-                        Int32Array ar = cacheedfaces[textureid];
+                        Int32Array ar = cachedfaces[textureid];
                         for (int j = 0; j < 4; j++)
                             ar.AddItem(faces[i * 4 + j]);
 
@@ -2779,9 +2779,9 @@ namespace vdxFcnv
 
                     for (int i = -1; i < images.Count; i++)//for every image
                     {
-                        Dictionary<int, int> texrecordscachetorealidex = new Dictionary<int, int>();
+                        Dictionary<int, int> texrecordscachetorealindex = new Dictionary<int, int>();
 
-                        Int32Array fa = cacheedfaces[i];
+                        Int32Array fa = cachedfaces[i];
                         DoubleArray fc = cachedtexfaces[i];
                         if (fa.Count == 0)
                             continue;
@@ -2790,13 +2790,13 @@ namespace vdxFcnv
                             for (int p = 0; p < 4; p++)
                             {
                                 Int32 ida = fa[j + p];
-                                if (texrecordscachetorealidex.ContainsKey(ida) == false)
+                                if (texrecordscachetorealindex.ContainsKey(ida) == false)
                                 {
-                                    texrecordscachetorealidex.Add(ida, polyface.VertexList.Count);
+                                    texrecordscachetorealindex.Add(ida, polyface.VertexList.Count);
                                     polyface.VertexList.Add(vertexes[ida * 3], vertexes[ida * 3 + 1], vertexes[ida * 3 + 2]);
                                 }
 
-                                polyface.FaceList.AddItem(texrecordscachetorealidex[ida] + 1);
+                                polyface.FaceList.AddItem(texrecordscachetorealindex[ida] + 1);
                             }
                             polyface.FaceList.AddItem(i);
                         }
@@ -2805,7 +2805,7 @@ namespace vdxFcnv
                         if (colors.Count > 0)
                         {
                             polyface.GradientColors.IsIndexed = true;
-                            foreach (KeyValuePair<int, int> kp in texrecordscachetorealidex)
+                            foreach (KeyValuePair<int, int> kp in texrecordscachetorealindex)
                             {
                                 polyface.GradientColors.SetAt(kp.Value, colors[kp.Key]);
                             }
@@ -2851,13 +2851,13 @@ namespace vdxFcnv
                     multimapped = false;
                 if (multimapped == true)
                 {
-                    Dictionary<int, Int32Array> cacheedfaces = new Dictionary<int, Int32Array>();
+                    Dictionary<int, Int32Array> cachedfaces = new Dictionary<int, Int32Array>();
                     Dictionary<int, DoubleArray> cachedtexfaces = new Dictionary<int, DoubleArray>();
-                    cacheedfaces.Add(-1, new Int32Array());
+                    cachedfaces.Add(-1, new Int32Array());
                     cachedtexfaces.Add(-1, new DoubleArray());
                     for (int i = 0; i < images.Count; i++)
                     {
-                        cacheedfaces.Add(i, new Int32Array());
+                        cachedfaces.Add(i, new Int32Array());
                         cachedtexfaces.Add(i, new DoubleArray());
                         mdocument.Images.Add(images[i]);
                     }
@@ -2865,7 +2865,7 @@ namespace vdxFcnv
                     for (int i = 0; i < textures.Count; i++)
                     {
                         Int32 textureid = textures[i];
-                        Int32Array ar = cacheedfaces[textureid];
+                        Int32Array ar = cachedfaces[textureid];
                         for (int j = 0; j < 4; j++)
                             ar.AddItem(faces[i * 4 + j]);
 
@@ -2875,9 +2875,9 @@ namespace vdxFcnv
                     }
                     for (int i = -1; i < images.Count; i++)//for every image
                     {
-                        Dictionary<int, int> texrecordscachetorealidex = new Dictionary<int, int>();
+                        Dictionary<int, int> texrecordscachetorealindex = new Dictionary<int, int>();
 
-                        Int32Array fa = cacheedfaces[i];
+                        Int32Array fa = cachedfaces[i];
                         DoubleArray fc = cachedtexfaces[i];
                         if (fa.Count == 0)
                             continue;
@@ -2890,13 +2890,13 @@ namespace vdxFcnv
                             for (int p = 0; p < 4; p++)
                             {
                                 Int32 ida = fa[j + p];
-                                if (texrecordscachetorealidex.ContainsKey(ida) == false)
+                                if (texrecordscachetorealindex.ContainsKey(ida) == false)
                                 {
-                                    texrecordscachetorealidex.Add(ida, polyface.VertexList.Count);
+                                    texrecordscachetorealindex.Add(ida, polyface.VertexList.Count);
                                     polyface.VertexList.Add(vertexes[ida * 3], vertexes[ida * 3 + 1], vertexes[ida * 3 + 2]);
                                 }
 
-                                polyface.FaceList.AddItem(texrecordscachetorealidex[ida] + 1);
+                                polyface.FaceList.AddItem(texrecordscachetorealindex[ida] + 1);
                             }
                             polyface.FaceList.AddItem(-1);
                         }
@@ -2905,7 +2905,7 @@ namespace vdxFcnv
                         if (colors.Count > 0)
                         {
                             polyface.GradientColors.IsIndexed = true;
-                            foreach (KeyValuePair<int, int> kp in texrecordscachetorealidex)
+                            foreach (KeyValuePair<int, int> kp in texrecordscachetorealindex)
                             {
                                 polyface.GradientColors.SetAt(kp.Value, colors[kp.Key]);
                             }
@@ -3128,8 +3128,8 @@ namespace vdxFcnv
 
             public static bool Open(vdDocument document, string filename)
             {
-                PLY res = new PLY();
-                return res.OpenInternal(document, filename);
+                PLY ply = new PLY();
+                return ply.OpenInternal(document, filename);
             }
             vdDocument mdocument = null;
             Delegate d_vertexcallback;
