@@ -659,7 +659,7 @@ namespace vdxFcnv
             meshesDoc.Palette.CopyFrom(document.Palette);
             RenderFormats.PrimitiveRender3d.PrimitivesRender primRender = VectorDraw.Render.PrimitivesExport.Export(document);
 
-            document.MeterProgress.start("Converting Entities", (long)primRender.items.Count);
+            document.MeterProgress.start("Converting Entities", primRender.items.Count);
             int cnt_images = 0;
             foreach (RenderFormats.PrimitiveRender3d.PenStylePrimitiveObjects penobj in primRender.items)
             {
@@ -799,7 +799,7 @@ namespace vdxFcnv
                     writer = new StreamWriter(filename);
                     writer.WriteLine(string.Format("mtllib {0}.mtl", Path.GetFileNameWithoutExtension(filename)));
                     RenderFormats.PrimitiveRender3d.PrimitivesRender primRender = VectorDraw.Render.PrimitivesExport.Export(document);
-                    document.MeterProgress.start("Converting Entities", (long)primRender.items.Count);
+                    document.MeterProgress.start("Converting Entities", primRender.items.Count);
                     int cnt_indexes = 0;
                     int cnt_texture_indexes = 0;
                     int cnt_images = 0;
@@ -3387,13 +3387,13 @@ namespace vdxFcnv
                         {
                             try
                             {
-                                String managastyp = "VectorDraw.xFiles.Methods";
+                                String managedtype = "VectorDraw.xFiles.Methods";
                                 String xfilesdllname = "vdxFiles" + (IntPtr.Size == 8 ? "x64" : "x86") + ".dll";
                                 Assembly asmbly = null;
-                                Type type = Type.GetType(managastyp);
+                                Type type = Type.GetType(managedtype);
                                 if (type == null)
                                 {
-                                    if (Activator.GetAssemply(managastyp, out asmbly) == false)
+                                    if (Activator.GetAssemply(managedtype, out asmbly) == false)
                                     {
                                         String path = Activator.FindFile(xfilesdllname);
                                         if (File.Exists(path) == false)
@@ -3415,7 +3415,7 @@ namespace vdxFcnv
                                             }
 
                                             if (asmbly != null)
-                                                Activator.AddAssemply(managastyp, asmbly);
+                                                Activator.AddAssemply(managedtype, asmbly);
                                             else
                                             {
                                                 if (doc != null)
@@ -3426,7 +3426,7 @@ namespace vdxFcnv
                                         }
                                     }
                                     if (asmbly != null)
-                                        type = asmbly.GetType(managastyp);
+                                        type = asmbly.GetType(managedtype);
                                 }
                                 ConstructorInfo ctor = null;
 
@@ -3475,7 +3475,7 @@ namespace vdxFcnv
         }
 
         [System.Runtime.InteropServices.UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate bool ConvertOD([MarshalAs(UnmanagedType.Interface)] object document, [MarshalAs(UnmanagedType.BStr)] string sorce, [MarshalAs(UnmanagedType.BStr)] string dest);
+        private delegate bool ConvertOD([MarshalAs(UnmanagedType.Interface)] object document, [MarshalAs(UnmanagedType.BStr)] string source, [MarshalAs(UnmanagedType.BStr)] string dest);
 
         public interface ManagexFiles
         {
