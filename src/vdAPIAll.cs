@@ -12,8 +12,8 @@ namespace vdxFcnv.Resources
 {
  internal static class ResourcesEx
  {
-        private const String ResorcePath = "vdxFcnv.Resources";
-        public static System.Byte[]   acad_ctb = vdResourceManager.GetResourceBytes(typeof(vdxFcnv.Resources.ResourcesEx), "acad.ctb" , "vdxFcnv.Resources", "", false);
+        private const String ResourcePath = "vdxFcnv.Resources";
+        public static System.Byte[]   acad_ctb = vdResourceManager.GetResourceBytes(typeof(vdxFcnv.Resources.ResourcesEx), "acad.ctb" , ResourcePath, "", false);
     }    
 }
 
