@@ -1991,7 +1991,7 @@ namespace vdxFcnv
                 {
                     bmp = new Bitmap(width, height);
                     System.Drawing.Imaging.BitmapData data = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-                    int result = documentConverter.lnx_PDF_RenderPageToBitmap(pdffilename, pageid, bmp.Width, bmp.Height, data.Scan0, data.Stride, cfunctions.fptr, cfunctions.fptr2);
+                    int result = documentConverter.lnx_PDF_RenderPageToBitmap(pdffilename, pageid, bmp.Width, bmp.Height, data.Scan0, data.Stride, cfunctions.progressptr, cfunctions.findfileptr);
                     bmp.UnlockBits(data);
                     if (result == 0)
                     {
@@ -2040,7 +2040,7 @@ namespace vdxFcnv
                 {
                     double width = 0;
                     double height = 0;
-                    if (documentConverter.lnx_PDF_GetPageSizeByIndex(pdffilename, index, ref width, ref height, cfunctions.fptr, cfunctions.fptr2) == 0)
+                    if (documentConverter.lnx_PDF_GetPageSizeByIndex(pdffilename, index, ref width, ref height, cfunctions.progressptr, cfunctions.findfileptr) == 0)
                     {
                         ret = new double[] { width, height };
                     }
@@ -2081,7 +2081,7 @@ namespace vdxFcnv
                 documentConverter.documentConverter_events cfunctions = new documentConverter.documentConverter_events(document);
                 try
                 {
-                    ret = documentConverter.lnx_PDF_GetPageCount(pdffilename, cfunctions.fptr, cfunctions.fptr2);
+                    ret = documentConverter.lnx_PDF_GetPageCount(pdffilename, cfunctions.progressptr, cfunctions.findfileptr);
                 }
                 catch (Exception exc)
                 {
@@ -2419,26 +2419,26 @@ namespace vdxFcnv
             internal class documentConverter_events
             {
                 vdDocument document;
-                public IntPtr fptr;
-                public IntPtr fptr2;
-                public Delegate d1;
-                public Delegate d2;
+                public IntPtr progressptr;
+                public IntPtr findfileptr;
+                public Delegate progressdelegate;
+                public Delegate findfiledelegate;
 
                 public documentConverter_events(vdDocument doc)
                 {
                     document = doc;
-                    d1 = Delegate.CreateDelegate(typeof(RaiseProgressHandler), this, "RaiseProgress");
-                    d2 = Delegate.CreateDelegate(typeof(FindFileHandler), this, "FindFileEx");
-                    this.fptr = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(d1);
-                    this.fptr2 = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(d2);
-                    GC.KeepAlive(d1);
-                    GC.KeepAlive(d2);
+                    progressdelegate = Delegate.CreateDelegate(typeof(RaiseProgressHandler), this, "RaiseProgress");
+                    findfiledelegate = Delegate.CreateDelegate(typeof(FindFileHandler), this, "FindFileEx");
+                    this.progressptr = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(progressdelegate);
+                    this.findfileptr = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(findfiledelegate);
+                    GC.KeepAlive(progressdelegate);
+                    GC.KeepAlive(findfiledelegate);
                 }
                 public void Free()
                 {
                     document = null;
-                    fptr = IntPtr.Zero;
-                    fptr2 = IntPtr.Zero;
+                    progressptr = IntPtr.Zero;
+                    findfileptr = IntPtr.Zero;
                 }
                 public void RaiseProgress(int percent, string jobDescription)
                 {
@@ -2574,7 +2574,7 @@ namespace vdxFcnv
                     documentConverter_events cfunctions = new documentConverter_events(document);
                     try
                     {
-                        result = lnx_convert(infile, outfile, outver, cfunctions.fptr, cfunctions.fptr2, pageindex);
+                        result = lnx_convert(infile, outfile, outver, cfunctions.progressptr, cfunctions.findfileptr, pageindex);
                     }
                     catch (Exception exc) { if(document.IsDisposed==false) document.RaiseGenericError("vdDocument.Open", exc.Message); return -1; }
                     cfunctions.Free();
