@@ -3350,18 +3350,18 @@ namespace vdxFcnv
         #region External modulex
         private static class vdXFiles
         {
-            static dump mdump = new dump();
+            static releaser mreleaser = new releaser();
             static object lockThreadObj = new object();
 
             static ManagexFiles mxfiles = null;
 
             static bool calculated = false;
-            class dump
+            class releaser
             {
-                public dump()
+                public releaser()
                 {
                 }
-                ~dump()
+                ~releaser()
                 {
                     try
                     {
